@@ -124,6 +124,12 @@ public sealed partial class BoostPattern
                 i = Math.Max(i, close >= 0 ? close : _pattern.Length);
                 continue;
             }
+            // The condition of (?(1)...) or (?(<name>)...) is not a group, so it is skipped whole.
+            if (At(i, "(?(") && !At(i, "(?(?"))
+            {
+                i = Math.Max(i, _pattern.IndexOf(')', i + 3));
+                continue;
+            }
             // Lookarounds, inline options and other (?...) or (*...) constructs don't capture, so
             // they take no number.
             if (At(i, "(?") || At(i, "(*"))
@@ -356,6 +362,39 @@ public sealed partial class BoostPattern
         }
         // A quantifier can't directly follow an opening parenthesis.
         _lastAtomStart = -1;
+    }
+
+    /// <summary>
+    /// The start of a conditional group (?(condition)yes|no). The condition is a Boost group number,
+    /// &lt;name&gt; or 'name', or a lookaround assertion.
+    /// </summary>
+    private void Condition()
+    {
+        var start = _position + 3;
+        if (At(start, "?"))
+        {
+            // A lookaround condition is the same in .NET, so only "(?" is written here and the
+            // assertion is translated next as a group of its own.
+            _out.Append("(?");
+            _position += 2;
+            return;
+        }
+        var end = _pattern.IndexOf(')', start);
+        if (end < 0)
+        {
+            throw new ArgumentException("Missing ) after (?(.");
+        }
+        var condition = _pattern[start..end];
+        if (condition == "DEFINE" || condition.StartsWith('R'))
+        {
+            throw new NotSupportedException("Recursion conditions like (?(R) and (?(DEFINE) aren't supported.");
+        }
+        // A group number goes through the group map, so it names the same group in .NET.
+        object reference = condition.Length > 0 && condition.All(char.IsAsciiDigit) ? ParseNumber(condition)
+            : condition.Length > 2 && (condition[0], condition[^1]) is ('<', '>') or ('\'', '\'') ? condition[1..^1]
+            : throw new ArgumentException($"({condition}) isn't a valid condition.");
+        _out.Append("(?(").Append(DotNetGroupReference(reference)).Append(')');
+        _position = end + 1;
     }
 
     private void CloseGroup()
@@ -682,7 +721,7 @@ public sealed partial class BoostPattern
                 {
                     ':' => PosixClass(name) ?? throw new ArgumentException($"Unknown character class [:{name}:]."),
                     '=' => EquivalenceClass(name),
-                    _ => EscapeInClass(CollatingElement(name))
+                    _ => EscapeInClass(CollatingElement(name)[0])
                 });
                 _position = end + 1;
                 continue;

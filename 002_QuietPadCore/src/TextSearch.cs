@@ -195,7 +195,7 @@ public static class TextSearch
 
     private static CompiledRegex CreateRegex(SearchQuery query, bool reverse)
     {
-        var options = RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture;
+        var options = RegexOptions.CultureInvariant | RegexOptions.Multiline;
         if (!query.MatchCase) options |= RegexOptions.IgnoreCase;
         if (query.DotMatchesNewline) options |= RegexOptions.Singleline;
         if (reverse) options |= RegexOptions.RightToLeft;
