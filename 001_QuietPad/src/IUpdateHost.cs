@@ -3,10 +3,10 @@ namespace QuietPad;
 
 internal interface IUpdateHost
 {
-    UpdateCheckResult LastResult { get; }
+    UpdateCheckResult? LastResult { get; }
     Task<UpdateCheckResult> CheckForUpdatesAsync();
     /// <summary>
     /// Reports download progress while it runs.
     /// </summary>
-    Task<string> InstallUpdateAsync(IProgress<double> progress);
+    Task<string?> InstallUpdateAsync(IProgress<double> progress);
 }
