@@ -6,8 +6,7 @@ using System.Text.Json;
 public static class SettingsStore
 {
     /// <summary>settings.json in a QuietPad folder under the local application-data folder.</summary>
-    public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuietPad", "settings.json");
+    public static string DefaultPath => SettingsPathIn(Environment.SpecialFolder.LocalApplicationData);
 
     /// <summary>
     /// Moves the settings file of older versions, kept under the roaming application-data folder, to
@@ -15,7 +14,7 @@ public static class SettingsStore
     /// </summary>
     public static void MoveLegacySettings()
     {
-        var legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuietPad", "settings.json");
+        var legacy = SettingsPathIn(Environment.SpecialFolder.ApplicationData);
         var path = DefaultPath;
         if (!File.Exists(legacy) || File.Exists(path))
         {
@@ -24,6 +23,9 @@ public static class SettingsStore
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.Move(legacy, path);
     }
+
+    private static string SettingsPathIn(Environment.SpecialFolder folder) =>
+        Path.Combine(Environment.GetFolderPath(folder), "QuietPad", "settings.json");
 
     /// <summary>Reads the settings; a missing or unreadable file gives the defaults.</summary>
     public static AppSettings Load(string? path = null)
