@@ -781,7 +781,10 @@ public sealed partial class BoostPattern
                 _out.Append(@"\P{Lu}");
                 break;
             case 'x':
-                _out.Append(HexEscape());
+                var code = HexEscape();
+                // A character above U+FFFF is written as a (?:...) group of two code units, and a
+                // .NET class can't hold that.
+                _out.Append(code[0] == '(' ? throw new NotSupportedException("Characters above U+FFFF can't be used inside [...].") : code);
                 break;
             case '0':
                 _out.Append(OctalEscape());

@@ -33,7 +33,8 @@ public class BoostTests
     [InlineData("(?(x)a)", "Invalid regular expression: (x) isn't a valid condition.")]
     [InlineData("(a)(?(2)a)", "Invalid regular expression: There is no group 2 to refer back to.")]
     [InlineData("(?(1", "Invalid regular expression: Missing ) after (?(.")]
-    public void Conditions_that_dotnet_cannot_express_are_reported(string pattern, string message)
+    [InlineData(@"[\x{1F600}]", "Characters above U+FFFF can't be used inside [...].")]
+    public void Constructs_that_dotnet_cannot_express_are_reported(string pattern, string message)
     {
         Assert.Equal(message, TextSearch.Validate(new(pattern, SearchMode.RegularExpression)));
     }
