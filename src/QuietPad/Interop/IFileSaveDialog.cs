@@ -11,9 +11,9 @@ internal partial interface IFileSaveDialog : IFileDialog
     /// Members follow the inherited IFileDialog slots in vtable order, so adding, removing or
     /// reordering any of them shifts every later call.
     /// </summary>
-    void SetSaveAsItem( IShellItem p0 );
-    void SetProperties( nint p0 );
-    void SetCollectedProperties( nint p0, int p1 );
-    void GetProperties( out nint p0 );
-    void ApplyProperties( IShellItem p0, nint p1, nint p2, nint p3 );
+    void SetSaveAsItem( IShellItem psi );
+    void SetProperties( nint pStore );
+    void SetCollectedProperties( nint pList, int fAppendDefault );
+    void GetProperties( out nint ppStore );
+    void ApplyProperties( IShellItem psi, nint pStore, nint hwnd, nint pSink );
 }
