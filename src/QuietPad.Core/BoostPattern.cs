@@ -10,13 +10,13 @@ namespace QuietPad.Core;
 /// <summary>Converts a Boost ECMAScript regular expression to one .NET can run with the same results.</summary>
 public sealed partial class BoostPattern
 {
+    private readonly string _pattern;
+    private readonly StringBuilder _out = new();
+    private readonly Stack<int> _groupStarts = new();
     /// <summary>
     /// Boost group numbers map onto this list by index minus one. Named groups keep their name and
     /// unnamed ones keep their .NET number.
     /// </summary>
-    private readonly string _pattern;
-    private readonly StringBuilder _out = new();
-    private readonly Stack<int> _groupStarts = new();
     private readonly List<(string Name, int Number)> _groups = new();
     private int _position;
     private int _groupsOpened;
@@ -47,9 +47,9 @@ public sealed partial class BoostPattern
         ["right-curly-bracket"] = '}', ["tilde"] = '~', ["DEL"] = '\x7F'
     };
 
-    public BoostPattern(string c)
+    public BoostPattern(string pattern)
     {
-        _pattern = c;
+        _pattern = pattern;
         // Groups are numbered before translating so that a backreference can name a group that
         // opens later in the pattern.
         NumberGroups();
@@ -263,12 +263,12 @@ public sealed partial class BoostPattern
         }
     }
 
-    private void Atom(string c)
+    private void Atom(string text)
     {
         // This records where the atom starts in the output, so a possessive quantifier can wrap
         // exactly this atom.
         _lastAtomStart = _out.Length;
-        _out.Append(c);
+        _out.Append(text);
     }
 
     /// <summary>The index just past a {n}, {n,} or {n,m} quantifier, or -1 if the brace is a literal.</summary>
@@ -278,18 +278,18 @@ public sealed partial class BoostPattern
         return m.Success ? i + m.Length : -1;
     }
 
-    private void Quantifier(string c, int next)
+    private void Quantifier(string quantifier, int next)
     {
         _position = next;
         // A trailing + makes the quantifier possessive. .NET expresses this as an atomic group, so
         // a*+ becomes (?>a*).
         if (_position < _pattern.Length && _pattern[_position] == '+' && _lastAtomStart >= 0)
         {
-            _out.Insert(_lastAtomStart, "(?>").Append(c).Append(')');
+            _out.Insert(_lastAtomStart, "(?>").Append(quantifier).Append(')');
             _position++;
             return;
         }
-        _out.Append(c);
+        _out.Append(quantifier);
         // A trailing ? makes the quantifier lazy. .NET uses the same form.
         if (_position < _pattern.Length && _pattern[_position] == '?')
         {
@@ -857,11 +857,11 @@ public sealed partial class BoostPattern
     /// Turns everything before \K into a lookbehind, so it must match but isn't part of the result.
     /// Not supported together with a top-level alternation.
     /// </summary>
-    private string ApplyKeepOut(string c)
+    private string ApplyKeepOut(string pattern)
     {
         if (_keepOutSplit < 0)
         {
-            return c;
+            return pattern;
         }
         if (_topLevelAlternation)
         {
@@ -869,7 +869,7 @@ public sealed partial class BoostPattern
         }
         // The text before \K becomes a lookbehind, so a\Kb becomes (?<=a)b and the match covers
         // only b.
-        return "(?<=" + c[.._keepOutSplit] + ")" + c[_keepOutSplit..];
+        return "(?<=" + pattern[.._keepOutSplit] + ")" + pattern[_keepOutSplit..];
     }
 
     private bool At(int i, string text)
