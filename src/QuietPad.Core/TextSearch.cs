@@ -73,8 +73,7 @@ public static class TextSearch
         {
             var target = ToRegexSpace(text);
             var compiled = CreateRegex(query, false);
-            var regex = compiled.Regex;
-            var match = regex.Match(target, selected.Index);
+            var match = compiled.Regex.Match(target, selected.Index);
             // The selection is replaced only if the pattern, run from the selection's start,
             // matches exactly that span again.
             return match.Success && match.Index == selected.Index && match.Length == selected.Length
